@@ -57,8 +57,7 @@ namespace FotoFly.PhotoBackup
             }
             AddToLog("\n");
 
-            // Only subfolders are walked, so JPEG files sitting directly in the source root are
-            // not visited.
+            ProcessDirectory(String.Empty);
             foreach (string fullPath in Directory.GetDirectories(sourceRoot, "*.*", SearchOption.AllDirectories))
             {
                 // Removing the root prefix turns "C:\Photos\2010\Trip" with root "C:\Photos\" into
@@ -102,10 +101,9 @@ namespace FotoFly.PhotoBackup
                             // the past, so new files also count as modified.
                             if (currentFile.LastWriteTimeUtc > previousFile.LastWriteTimeUtc)
                             {
-                                // The copy is taken from the previous backup root, not from the
-                                // source, so the backup folder receives the older version of a
-                                // modified file.
-                                BackupFile(file, previousBackupRoot, pathFromRoot, "Modified");
+                                // The copy is taken from the source, so the backup folder
+                                // receives the current version of a new or modified file.
+                                BackupFile(file, sourceRoot, pathFromRoot, "Modified");
                             }
                             break;
                     }

@@ -101,9 +101,8 @@ namespace Solmero.Core
             foreach (string paramName in paramNames)
             {
                 param = Read<T>(paramName, false);
-                // Only a non-empty string ends the search early; for other types every name is
-                // read and the last result is returned.
-                if (!param.Equals(default(T)) && typeof(T) == typeof(string) && !String.IsNullOrEmpty(param.ToString()))
+                // The first name with a found, non-empty value ends the search.
+                if (!param.Equals(default(T)) && !String.IsNullOrEmpty(param.ToString()))
                 {
                     break;
                 }
