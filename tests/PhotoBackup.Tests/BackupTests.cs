@@ -132,7 +132,9 @@ namespace FotoFly.PhotoBackup.Tests
             }
             byte[] xmp = Segment(0xE1, "http://ns.adobe.com/xap/1.0/\0<x:xmpmeta/>");
             string photo = Path.Combine(source, "photo.jpg");
-            File.WriteAllBytes(photo, image.Take(2).Concat(xmp).Concat(Segment(0xFE, "first")).Concat(image.Skip(2)).ToArray());
+            Action<string> writePhoto = comment =>
+                File.WriteAllBytes(photo, image.Take(2).Concat(xmp).Concat(Segment(0xFE, comment)).Concat(image.Skip(2)).ToArray());
+            writePhoto("first");
             Write("notes.jpg", "not a photo");
 
             Run("-source:" + source, "-backup:" + backup, "-type:Metadata");
@@ -148,7 +150,7 @@ namespace FotoFly.PhotoBackup.Tests
             string log = File.ReadAllText(Path.Combine(Dated("Metadata"), "PhotoBackup.log"));
             Assert.Contains(log.Split('\n'), line => line.Contains("FAILED") && line.Contains("notes.jpg"));
 
-            File.WriteAllBytes(photo, image.Take(2).Concat(xmp).Concat(Segment(0xFE, "second")).Concat(image.Skip(2)).ToArray());
+            writePhoto("second");
             Run("-source:" + source, "-backup:" + backup, "-type:Metadata");
 
             written = File.ReadAllBytes(thumbnail);
