@@ -61,10 +61,22 @@ namespace FotoFly.PhotoBackup
             foreach (string fullPath in Directory.GetDirectories(sourceRoot, "*.*", SearchOption.AllDirectories))
             {
                 // Removing the root prefix turns "C:\Photos\2010\Trip" with root "C:\Photos\" into
-                // "2010\Trip\"; Replace removes every occurrence, so a folder path that repeats
-                // the root text elsewhere is shortened further.
-                string pathFromRoot = fullPath.Replace(sourceRoot, String.Empty).Trim(new char[] { '\\' }).TrimStart(new char[]{ '\\' }) + "\\";
+                // "2010\Trip\".
+                string pathFromRoot = fullPath.Substring(sourceRoot.Length).Trim(new char[] { '\\' }).TrimStart(new char[]{ '\\' }) + "\\";
                 ProcessDirectory(pathFromRoot);
+            }
+
+            // Folders of the previous backup that are gone from the source get the Deleted pass too
+            if (backupType == BackupTypes.Incremental)
+            {
+                foreach (string fullPath in Directory.GetDirectories(previousBackupRoot, "*.*", SearchOption.AllDirectories))
+                {
+                    string pathFromRoot = fullPath.Substring(previousBackupRoot.Length).Trim(new char[] { '\\' }) + "\\";
+                    if (!Directory.Exists(sourceRoot + pathFromRoot))
+                    {
+                        ProcessDirectory(pathFromRoot);
+                    }
+                }
             }
 
             AddToLog("\n");
@@ -75,7 +87,8 @@ namespace FotoFly.PhotoBackup
         {
             AddToLog(sourceRoot + pathFromRoot);
 
-            foreach (string extension in extensionsToBackup)
+            // A folder gone from the source has no photos of its own, only those of the Deleted pass
+            foreach (string extension in Directory.Exists(sourceRoot + pathFromRoot) ? extensionsToBackup : new List<string>())
             {
                 foreach (string fullPath in Directory.GetFiles(sourceRoot + pathFromRoot, extension))
                 {
