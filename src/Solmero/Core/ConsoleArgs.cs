@@ -25,6 +25,11 @@ namespace Solmero.Core
                 // Limiting to three parts keeps any further '=' or ':' inside the value, so
                 // "-source:C:\Photos" yields the name "source" and the value "C:\Photos".
                 string[] parts = splitter.Split(parameter, 3);
+                // Text before the first split, as in "C:\Photos", means no switch prefix: a bare word
+                if (parts[0].Length > 0)
+                {
+                    parts = new string[] { parameter };
+                }
 
                 switch (parts.Length)
                 {
