@@ -62,7 +62,7 @@ namespace FotoFly.PhotoBackup
             {
                 // Removing the root prefix turns "C:\Photos\2010\Trip" with root "C:\Photos\" into
                 // "2010\Trip\".
-                string pathFromRoot = fullPath.Substring(sourceRoot.Length).Trim(new char[] { '\\' }).TrimStart(new char[]{ '\\' }) + "\\";
+                string pathFromRoot = fullPath.Substring(sourceRoot.Length).Trim(new char[] { '\\' }) + "\\";
                 ProcessDirectory(pathFromRoot);
             }
 
